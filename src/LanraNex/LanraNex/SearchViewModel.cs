@@ -40,7 +40,7 @@ namespace LanraNex
 
         public System.Collections.ObjectModel.ObservableCollection<string> SearchResultCategories { get; private set; }
         public System.Collections.ObjectModel.ObservableCollection<string> UserRestrictionSearchCategories { get; private set; }
-        public object AppStrings
+        public dynamic AppStrings
         {
             get { return _appStrings; }
             private set { _appStrings = value; }

@@ -314,7 +314,7 @@ namespace LanraNex
             {
                 LoadSettingsInfo();
 
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
@@ -372,12 +372,12 @@ namespace LanraNex
                 else
                 {
                     this.Cursor = System.Windows.Input.Cursors.Wait;
-                    _searchViewModel.SearchModel.BelmevelConnection.Open();
+                    _searchViewModel.SearchModel.SysproConnection.Open();
 
                     UpdateSearchTables();
                     LoadSettingsInfo();
 
-                    _searchViewModel.SearchModel.BelmevelConnection.Close();
+                    _searchViewModel.SearchModel.SysproConnection.Close();
                     SetSettingsGridNewRowText();
                     this.Cursor = System.Windows.Input.Cursors.Arrow;
                 }
@@ -402,7 +402,7 @@ namespace LanraNex
             {
                 SearchTablesCollection = new List<string>();
                 XmlDocument xmlTableList = new XmlDocument();
-                xmlTableList.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>DdsTables</TableName><ReturnRows>10000</ReturnRows><Columns><Column>TableName</Column></Columns></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlTableList.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>DdsTables</TableName><ReturnRows>10000</ReturnRows><Columns><Column>TableName</Column></Columns></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
 
                 foreach (XmlNode nodeTableList in xmlTableList.SelectNodes("//DdsTables/Row"))
                 {
@@ -414,7 +414,7 @@ namespace LanraNex
                 }
 
                 XmlDocument xmlCustomTableList = new XmlDocument();
-                xmlCustomTableList.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>CT</FileType></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlCustomTableList.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>CT</FileType></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 XmlNodeList nodeCustomTableForm = xmlCustomTableList.SelectNodes("//Query/CustomFormTables/CustomFormTable");
 
                 foreach (XmlNode nodeCustomTableList in nodeCustomTableForm)
@@ -510,7 +510,7 @@ namespace LanraNex
 
         private void GridViewSettings_CellValidating(object sender, GridViewCellValidatingEventArgs e)
         {
-            _searchViewModel.SearchModel.BelmevelConnection.Open();
+            _searchViewModel.SearchModel.SysproConnection.Open();
 
             lblSearchResultsInfo.Content = string.Empty;
             lblSearchResultsInfo.Visibility = Visibility.Collapsed;
@@ -524,7 +524,7 @@ namespace LanraNex
                     if (strSearchCategory == string.Empty)
                     {
                         e.IsValid = false;
-                        e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Search Category' column cannot be blank.", false);
+                        e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Search Category' column cannot be blank.", false);
 
                     }
                     else
@@ -538,7 +538,7 @@ namespace LanraNex
                                     if (!string.IsNullOrEmpty(theClass.SearchCategory) && theClass.SearchCategory.ToLower() == strSearchCategory)
                                     {
                                         e.IsValid = false;
-                                        e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Search Category' column must be unique. Another search already contains the same 'Search Category'.", false);
+                                        e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Search Category' column must be unique. Another search already contains the same 'Search Category'.", false);
                                         break;
                                     }
                                 }
@@ -551,7 +551,7 @@ namespace LanraNex
                                 if (!string.IsNullOrEmpty(theClass.SearchCategory) && theClass.SearchCategory.ToLower() == strSearchCategory)
                                 {
                                     e.IsValid = false;
-                                    e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Search Category' column must be unique. Another search already contains the same 'Search Category'.", false);
+                                    e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Search Category' column must be unique. Another search already contains the same 'Search Category'.", false);
                                     break;
                                 }
                             }
@@ -563,7 +563,7 @@ namespace LanraNex
                     if (e.NewValue == null)
                     {
                         e.IsValid = false;
-                        e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Table Name' column cannot be blank. Please make a selection.", false);
+                        e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Table Name' column cannot be blank. Please make a selection.", false);
                     }
                 }
                 if (e.Cell.Column.UniqueName == "DefaultReturnRows")
@@ -573,7 +573,7 @@ namespace LanraNex
                     {
 
                         e.IsValid = false;
-                        e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Return Rows' column cannot be blank.", false);
+                        e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Return Rows' column cannot be blank.", false);
                     }
                     else
                     {
@@ -582,12 +582,12 @@ namespace LanraNex
                         if (!int.TryParse(strReturnsRow, out intTest))
                         {
                             e.IsValid = false;
-                            e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Return Rows' must be a number and must be greater than zero.", false);
+                            e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Return Rows' must be a number and must be greater than zero.", false);
                         }
                         else if (intTest <= 0)
                         {
                             e.IsValid = false;
-                            e.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Returns Rows' value must be greater zero.", false);
+                            e.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Returns Rows' value must be greater zero.", false);
                         }
                     }
                 }
@@ -599,13 +599,13 @@ namespace LanraNex
             }
             finally
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
         private void GridViewSettings_RowValidating(object sender, GridViewRowValidatingEventArgs e)
         {
-            _searchViewModel.SearchModel.BelmevelConnection.Open();
+            _searchViewModel.SearchModel.SysproConnection.Open();
 
             lblSearchResultsInfo.Content = string.Empty;
             lblSearchResultsInfo.Visibility = Visibility.Collapsed;
@@ -618,7 +618,7 @@ namespace LanraNex
                     //mark the new row cell invalid
                     GridViewCellValidationResult result = new GridViewCellValidationResult();
                     result.PropertyName = "SearchCategory";
-                    result.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Search Categrory' column cannot be blank.", false);
+                    result.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Search Categrory' column cannot be blank.", false);
                     e.ValidationResults.Add(result);
                     e.IsValid = false;
                 }
@@ -627,7 +627,7 @@ namespace LanraNex
                     //mark the new row cell invalid
                     GridViewCellValidationResult result = new GridViewCellValidationResult();
                     result.PropertyName = "TableName";
-                    result.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Table Name' column cannot be blank. Please make a selection.", false);
+                    result.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Table Name' column cannot be blank. Please make a selection.", false);
                     e.ValidationResults.Add(result);
                     e.IsValid = false;
                 }
@@ -636,7 +636,7 @@ namespace LanraNex
                     //mark the new row cell invalid
                     GridViewCellValidationResult result = new GridViewCellValidationResult();
                     result.PropertyName = "DefaultReturnRows";
-                    result.ErrorMessage = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The 'Returns Rows' is required and must be greater then zero.", false);
+                    result.ErrorMessage = _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The 'Returns Rows' is required and must be greater then zero.", false);
                     e.ValidationResults.Add(result);
                     e.IsValid = false;
                 }
@@ -648,7 +648,7 @@ namespace LanraNex
             }
             finally
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
@@ -849,7 +849,7 @@ namespace LanraNex
                 lblSearchResultsInfo.Content = string.Empty;
                 lblSearchResultsInfo.Visibility = Visibility.Collapsed;
                 SearchLastChanged = DateTime.Now.ToString("yyyy-MM-dd");
-                SearchChangedBy = _searchViewModel.SearchModel.BelmevelConnection.NetworkUserName;
+                SearchChangedBy = _searchViewModel.SearchModel.SysproConnection.NetworkUserName;
 
                 if (rbOperator.IsChecked == true)
                 {
@@ -1001,8 +1001,8 @@ namespace LanraNex
         {
             try
             {
-                _searchViewModel?.SearchModel?.BelmevelConnection?.Close();
-                _searchViewModel?.SearchModel?.BelmevelConnection?.BelmevelInstance?.DisposeBELMEVELInstance();
+                _searchViewModel?.SearchModel?.SysproConnection?.Close();
+                _searchViewModel?.SearchModel?.SysproConnection?.SysproInstance?.DisposeSYSPROInstance();
             }
             catch (Exception ex)
             {
@@ -1038,7 +1038,7 @@ namespace LanraNex
             try
             {
                 XmlDocument xmlSecurity = new XmlDocument();
-                xmlSecurity.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>GP</FileType></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlSecurity.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>GP</FileType></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
 
                 AllowedToChangeSettings = (xmlSecurity.SelectSingleNode("//Query/AllowedToConfigureSearch")?.InnerText?.ToLower() ?? "false") == bool.TrueString.ToLower();
             }
@@ -1052,7 +1052,7 @@ namespace LanraNex
         {
             try
             {
-                var reader = new StringReader(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>IM</FileType></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                var reader = new StringReader(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>IM</FileType></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 using (reader)
                 {
                     string line;
@@ -1197,7 +1197,7 @@ namespace LanraNex
         {
             try
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Open();
+                _searchViewModel.SearchModel.SysproConnection.Open();
 
                 Dispatcher.BeginInvoke(new Action(() => lblSearchResultsInfo.Visibility = Visibility.Visible));
                 Dispatcher.BeginInvoke(new Action(() => lblSearchResultsInfo.Content = _searchViewModel.AppStrings.sBusyIndicator));
@@ -1212,7 +1212,7 @@ namespace LanraNex
                                         _searchViewModel.UserRestrictedSearchCategory);
                 XmlDocument XmlSearchResults = new XmlDocument();
                 string Xml = string.Format("<Query><NoXml>0</NoXml><Value><![CDATA[{0}]]></Value><UsePresentationLength>Y</UsePresentationLength>{1}</Query>", strFindValue, strCategory);
-                string results = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFGB", Xml, _searchViewModel.SearchModel.BelmevelConnection.CompanyId);
+                string results = _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFGB", Xml, _searchViewModel.SearchModel.SysproConnection.CompanyId);
                 XmlSearchResults.LoadXml(results);
                 TranslateSearchCategoriesAndColumnNames(XmlSearchResults);
                 Dispatcher.BeginInvoke(new Action(() => _searchViewModel.UpdateSearchResultCategories(XmlSearchResults.OuterXml)));
@@ -1255,7 +1255,7 @@ namespace LanraNex
                                                 select si;
 
                 SearchResults = new ObservableCollection<SearchResult>(queryOrderedSearchResults);
-                DdsTablesColumnsCache.UpdateColumns(setTableNamesUsedInUiGrid, _searchViewModel.SearchModel.BelmevelConnection);
+                DdsTablesColumnsCache.UpdateColumns(setTableNamesUsedInUiGrid, _searchViewModel.SearchModel.SysproConnection);
 
                 return true;
             }
@@ -1265,7 +1265,7 @@ namespace LanraNex
             }
             finally
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
         
@@ -1275,7 +1275,7 @@ namespace LanraNex
             {
                 searchClassDictionary = new Dictionary<string, SearchClass>();
                 XmlDocument xmlLoad = new XmlDocument();
-                xmlLoad.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>GS</FileType></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlLoad.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", "<Query><Key><FileType>GS</FileType></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 XmlNode nodeQuery = xmlLoad.SelectSingleNode("//Query");
 
                 SearchName = nodeQuery.Attributes["Name"]?.Value;
@@ -1283,7 +1283,7 @@ namespace LanraNex
                 SearchLastChanged = nodeQuery.Attributes["LastChanged"]?.Value;
                 SearchChangedBy = nodeQuery.Attributes["ChangedBy"]?.Value;
 
-                tbStatus.Text = string.Format(_searchViewModel.AppStrings.sSearchConfigurationInfo, _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate(SearchName, false));
+                tbStatus.Text = string.Format(_searchViewModel.AppStrings.sSearchConfigurationInfo, _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate(SearchName, false));
                 DateTime dtLastChanged = DateTime.Parse(SearchLastChanged);
                 tbStatus1.Text = string.Format(_searchViewModel.AppStrings.sSearchConfigurationChangeInfo, SearchChangedBy, dtLastChanged.ToString("yyyy'-'MM'-'dd"));
 
@@ -1320,7 +1320,7 @@ namespace LanraNex
                     XmlDocument XmlCols = new XmlDocument();
                     if (!theClass.TableName.Contains("+"))
                     {
-                        XmlCols.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFND", $"<Query><TableName>DdsColumns</TableName><ReturnRows>2000</ReturnRows><Columns><Column>ColumnName</Column></Columns><Where><Expression><Column>TableName</Column><Condition>EQ</Condition><Value>{theClass.TableName}</Value></Expression></Where></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                        XmlCols.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", $"<Query><TableName>DdsColumns</TableName><ReturnRows>2000</ReturnRows><Columns><Column>ColumnName</Column></Columns><Where><Expression><Column>TableName</Column><Condition>EQ</Condition><Value>{theClass.TableName}</Value></Expression></Where></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
 
                         foreach (XmlNode xnColumn in XmlCols.SelectNodes("//DdsColumns/Row"))
                         {
@@ -1337,7 +1337,7 @@ namespace LanraNex
                     }
                     else
                     {
-                        XmlCols.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", $"<Query><Key><Filetype>CC</Filetype><FileName>{theClass.TableName}</FileName></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                        XmlCols.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", $"<Query><Key><Filetype>CC</Filetype><FileName>{theClass.TableName}</FileName></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                         theClass.CustomFormType = XmlCols.SelectSingleNode("//Query/CustomFormType").InnerText;
 
                         foreach (XmlNode xnColumn in XmlCols.SelectNodes("//Query/CustomFormColumns/CustomFormColumn"))
@@ -1413,7 +1413,7 @@ namespace LanraNex
         {
             try
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Open();
+                _searchViewModel.SearchModel.SysproConnection.Open();
 
                 int intIndex = SearchCollection.IndexOf(SearchItem);
                 if (intIndex >= 0)
@@ -1426,7 +1426,7 @@ namespace LanraNex
                     XmlDocument XmlCols = new XmlDocument();
                     if (!SearchItem.TableName.Contains("+"))
                     {
-                        XmlCols.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFND", $"<Query><TableName>DdsColumns</TableName><ReturnRows>2000</ReturnRows><Columns><Column>ColumnName</Column></Columns><Where><Expression><Column>TableName</Column><Condition>EQ</Condition><Value>{SearchItem.TableName}</Value></Expression></Where></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                        XmlCols.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", $"<Query><TableName>DdsColumns</TableName><ReturnRows>2000</ReturnRows><Columns><Column>ColumnName</Column></Columns><Where><Expression><Column>TableName</Column><Condition>EQ</Condition><Value>{SearchItem.TableName}</Value></Expression></Where></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
 
                         foreach (XmlNode xnColumn in XmlCols.SelectNodes("//DdsColumns/Row"))
                         {
@@ -1438,7 +1438,7 @@ namespace LanraNex
                     else
                     {
                         XmlCols = new XmlDocument();
-                        XmlCols.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMGET", $"<Query><Key><Filetype>CC</Filetype><FileName>{SearchItem.TableName}</FileName></Key></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                        XmlCols.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMGET", $"<Query><Key><Filetype>CC</Filetype><FileName>{SearchItem.TableName}</FileName></Key></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                         theClass.CustomFormType = XmlCols.SelectSingleNode("//Query/CustomFormType").InnerText;
 
                         foreach (XmlNode xnColumn in XmlCols.SelectNodes("//Query/CustomFormColumns/CustomFormColumn"))
@@ -1458,7 +1458,7 @@ namespace LanraNex
             }
             finally
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
@@ -1468,7 +1468,7 @@ namespace LanraNex
             string strSetupFileName = string.Empty;
             try
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Open();
+                _searchViewModel.SearchModel.SysproConnection.Open();
                 ResultCount = 0;
 
                 StringBuilder sbFullSearchText = new StringBuilder("<Query>");
@@ -1477,7 +1477,7 @@ namespace LanraNex
 
                 XmlDocument XmlSaveResults = new XmlDocument();
                 string SetupXml = "<SetupComset><Parameters><FileType>GT</FileType></Parameters></SetupComset>";
-                string SaveResults = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectUpdate("COMSET", sbFullSearchText.ToString(), SetupXml, _searchViewModel.SearchModel.BelmevelConnection.CompanyId);
+                string SaveResults = _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectUpdate("COMSET", sbFullSearchText.ToString(), SetupXml, _searchViewModel.SearchModel.SysproConnection.CompanyId);
                 XmlSaveResults.LoadXml(SaveResults);
                 strSetupFileName = XmlSaveResults.SelectSingleNode("//SetupComset/Item/FileName").InnerText;
                 strSetupFileName = strSetupFileName.Substring(strSetupFileName.LastIndexOf(@"\") + 1);
@@ -1490,7 +1490,7 @@ namespace LanraNex
 
                 XmlDocument XmlSearchResults = new XmlDocument();
                 string Xml = $"<Query><NoXml>0</NoXml><Value><![CDATA[{strFindValue}]]></Value><FileName>{strSetupFileName}.xml</FileName></Query>";
-                string results = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFGB", Xml, _searchViewModel.SearchModel.BelmevelConnection.CompanyId);
+                string results = _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFGB", Xml, _searchViewModel.SearchModel.SysproConnection.CompanyId);
                 XmlSearchResults.LoadXml(results);
 
                 //Total up the number of returned results using LINQ
@@ -1518,7 +1518,7 @@ namespace LanraNex
 
                     if (!string.IsNullOrEmpty(strSetupFileName))
                     {
-                        _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectDelete("COMSET", "", "<SetupComset><Parameters><FileType>GS</FileType><FileName>" + strSetupFileName + "</FileName></Parameters></SetupComset>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId);
+                        _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectDelete("COMSET", "", "<SetupComset><Parameters><FileType>GS</FileType><FileName>" + strSetupFileName + "</FileName></Parameters></SetupComset>", _searchViewModel.SearchModel.SysproConnection.CompanyId);
                     }
                 }
                 catch (Exception ex)
@@ -1527,7 +1527,7 @@ namespace LanraNex
                 }
                 finally
                 {
-                    _searchViewModel.SearchModel.BelmevelConnection.Close();
+                    _searchViewModel.SearchModel.SysproConnection.Close();
                 }
             }
 
@@ -1551,7 +1551,7 @@ namespace LanraNex
                         globalSearch.AppendLine($"<DisplayImage><![CDATA[{theClass.DisplayImage}]]></DisplayImage>"); //<DisplayImage>False</DisplayImage>
 
                         if (theClass.DisplayColumns.LongCount(item => item.IsSelected) == 0)
-                            throw new Exception(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate(string.Format("No columns have been defined for the Search Category '{0}'.", theClass.SearchCategory), false));
+                            throw new Exception(_searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate(string.Format("No columns have been defined for the Search Category '{0}'.", theClass.SearchCategory), false));
 
                         globalSearch.AppendLine("<Columns>");  //Start Columns
                         foreach (SearchDisplayColumns column in theClass.DisplayColumns.Where(item => item.IsSelected))
@@ -1648,13 +1648,13 @@ namespace LanraNex
                 {
                 }
 
-                _searchViewModel.SearchModel.BelmevelConnection.Open();
+                _searchViewModel.SearchModel.SysproConnection.Open();
 
                 StringBuilder globalSearch;
 
                 globalSearch = new StringBuilder("<Query ");
                 {
-                    globalSearch.Append($"ChangedBy='{_searchViewModel.SearchModel.BelmevelConnection.NetworkUserName}' ");
+                    globalSearch.Append($"ChangedBy='{_searchViewModel.SearchModel.SysproConnection.NetworkUserName}' ");
                     globalSearch.Append($"LastChanged='{SearchLastChanged}' ");
                     globalSearch.Append($"SaveValue='{SearchSaveValue}' ");
                     globalSearch.Append($"Name='{SearchName}' ");
@@ -1667,21 +1667,21 @@ namespace LanraNex
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message, _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("Save Cancelled", true), 
+                    MessageBox.Show(ex.Message, _searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("Save Cancelled", true), 
                         MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
                     return;
                 }
 
                 globalSearch.AppendLine("</Query>");
 
-                string SaveResults = _searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectUpdate("COMSET", globalSearch.ToString(), string.Format("<SetupComset><Parameters><FileType>GS</FileType><FileName>{0}</FileName></Parameters></SetupComset>", SearchSaveValue), _searchViewModel.SearchModel.BelmevelConnection.CompanyId);
+                string SaveResults = _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectUpdate("COMSET", globalSearch.ToString(), string.Format("<SetupComset><Parameters><FileType>GS</FileType><FileName>{0}</FileName></Parameters></SetupComset>", SearchSaveValue), _searchViewModel.SearchModel.SysproConnection.CompanyId);
 
-                MessageBox.Show(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.Translate("The global search has successfully been saved.", false), "Save Successful", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
+                MessageBox.Show(_searchViewModel.SearchModel.SysproConnection.SysproInstance.Translate("The global search has successfully been saved.", false), "Save Successful", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
 
                 LoadSettingsInfo();
                 SaveRequired = false;
 
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
             catch (Exception ex)
             {
@@ -1693,10 +1693,10 @@ namespace LanraNex
         {
             try
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Open();
+                _searchViewModel.SearchModel.SysproConnection.Open();
                 XmlDocument xmlInfo = new XmlDocument();
 
-                xmlInfo.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmOperator</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Operator</Column><Column>Name</Column></Columns></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlInfo.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmOperator</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Operator</Column><Column>Name</Column></Columns></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 foreach (XmlNode node in xmlInfo.SelectNodes("//AdmOperator/Row"))
                 {
                     if (!node.SelectSingleNode("Operator").InnerText.StartsWith("__"))
@@ -1708,7 +1708,7 @@ namespace LanraNex
                 cboOperator.SelectedIndex = 0;
 
                 XmlDocument xmlRoleInfo = new XmlDocument();
-                xmlRoleInfo.LoadXml(_searchViewModel.SearchModel.BelmevelConnection.BelmevelInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmRole</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Role</Column><Column>Description</Column></Columns></Query>", _searchViewModel.SearchModel.BelmevelConnection.CompanyId));
+                xmlRoleInfo.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmRole</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Role</Column><Column>Description</Column></Columns></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 XmlNodeList nodeRoleList = xmlRoleInfo.SelectNodes("//AdmRole/Row");
                 RoleListIds = new List<string>();
 
@@ -1727,7 +1727,7 @@ namespace LanraNex
 
             finally
             {
-                _searchViewModel.SearchModel.BelmevelConnection.Close();
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
@@ -1740,7 +1740,7 @@ namespace LanraNex
                 lblSearchResultsInfo.Visibility = Visibility.Collapsed;
 
                 SearchLastChanged = DateTime.Now.ToString("yyyy-MM-dd");
-                SearchChangedBy = _searchViewModel.SearchModel.BelmevelConnection.NetworkUserName;
+                SearchChangedBy = _searchViewModel.SearchModel.SysproConnection.NetworkUserName;
 
                 if (SearchSaveValue == "_system")
                 {
@@ -2059,12 +2059,16 @@ namespace LanraNex
 
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            string strAfterBELMEVELSmartTag = SearchResultRenderer.GetBelmevelSmartTagFromHyperlink(e.OriginalSource as Hyperlink);
+            string strAfterBELMEVELSmartTag = SearchResultRenderer.GetSysproSmartTagFromHyperlink(e.OriginalSource as Hyperlink);
             ShowBELMEVELPopup(strAfterBELMEVELSmartTag);
         }
 
         private void SetSettingsGridNewRowText()
         {
+            GridViewSettings.ApplyTemplate();
+            GridViewNewRow newRow = GridViewSettings.ChildrenOfType<GridViewNewRow>().FirstOrDefault();
+            if (newRow != null)
+                newRow.Content = _searchViewModel.AppStrings.sSearchSetupNewRow;
         }
         #region Workers
         private void WorkerDoWork(object sender, DoWorkEventArgs e)

@@ -6,7 +6,7 @@ namespace LanraNex
     using System.Dynamic;
     using System.Linq;
     using System.Reflection;
-    using BELMEVELInstanceLibrary;
+    using SYSPROInstanceLibrary;
 
 
     /// <summary>
@@ -137,7 +137,7 @@ namespace LanraNex
         /// Translates all bindable (public writable strings and string properties) to Locale language.
         /// </summary>
         /// <param name="belmevelInstance">The <typeparam name="BELMEVELInstanceLibrary.BELMEVELInstance">BELMEVELInstance</typeparam> that determines the target language to translate strings to.</param>
-        public void TranslateAllStrings(BELMEVELInstanceLibrary.BELMEVELInstance belmevelInstance)
+        public void TranslateAllStrings(SYSPROInstanceLibrary.SYSPROInstance belmevelInstance)
         {
             try
             {
@@ -209,7 +209,7 @@ namespace LanraNex
             return _dictionary.Remove(binder.Name);
         }
 
-        private Tuple<string, string> TranslateString(string value, BELMEVELInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(string value, SYSPROInstance belmevelInstance)
         {
             var source = value;
             var result = belmevelInstance.Translate(source ?? String.Empty, false);
@@ -217,7 +217,7 @@ namespace LanraNex
             return new Tuple<string, string>(source, result);
         }
 
-        private Tuple<string, string> TranslateString(FieldInfo stringField, BELMEVELInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(FieldInfo stringField, SYSPROInstance belmevelInstance)
         {
             var attribute = Attribute.GetCustomAttribute(stringField, typeof(TranslationStripAmpersandAttribute)) as TranslationStripAmpersandAttribute;
             var source = stringField.GetValue(this) as string;
@@ -226,7 +226,7 @@ namespace LanraNex
         	return new Tuple<string, string>(source, result);
         }
 
-        private Tuple<string, string> TranslateString(PropertyInfo stringProperty, BELMEVELInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(PropertyInfo stringProperty, SYSPROInstance belmevelInstance)
 		{
             var attribute = Attribute.GetCustomAttribute(stringProperty, typeof(TranslationStripAmpersandAttribute)) as TranslationStripAmpersandAttribute;
             var source = stringProperty.GetValue(this) as string;
