@@ -163,10 +163,7 @@ namespace Telerik.Windows.Controls.GridView
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            var row = (GridViewRow)element;
-            row.DataContext = item;
-            row.ContentTemplate = Columns.FirstOrDefault()?.CellTemplate;
-            row.Cells = Columns.Select(column => new GridViewCell { Column = column, DataContext = item }).ToList();
+            ((GridViewRow)element).ContentTemplate = Columns.FirstOrDefault()?.CellTemplate;
         }
     }
 
@@ -182,7 +179,17 @@ namespace Telerik.Windows.Controls.GridView
             get { return DataContext; }
         }
 
-        public IList<GridViewCell> Cells { get; internal set; }
+        /// <summary>
+        /// A cell for each column of the grid that shows the row
+        /// </summary>
+        public IList<GridViewCell> Cells
+        {
+            get
+            {
+                var grid = (GridViewDataControl)ItemsControl.ItemsControlFromItemContainer(this);
+                return grid.Columns.Select(column => new GridViewCell { Column = column, DataContext = Item }).ToList();
+            }
+        }
     }
 
     public class GridViewNewRow : ContentControl

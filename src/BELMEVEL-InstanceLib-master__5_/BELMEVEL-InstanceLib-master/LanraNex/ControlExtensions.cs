@@ -1,6 +1,8 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Telerik.Windows.Controls;
 
 namespace LanraNex
 {
@@ -33,14 +35,7 @@ namespace LanraNex
         /// </summary>
         public static T FindChildByType<T>(this DependencyObject element) where T : DependencyObject
         {
-            for (var i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
-            {
-                var child = VisualTreeHelper.GetChild(element, i);
-                var found = child as T ?? child.FindChildByType<T>();
-                if (found != null)
-                    return found;
-            }
-            return null;
+            return element.ChildrenOfType<T>().FirstOrDefault();
         }
     }
 }
