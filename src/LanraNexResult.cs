@@ -225,7 +225,7 @@ namespace LanraNex
          {
             if (searchItem.TableName == "ApInvoice")
             {
-               SetupContentTextBlock(searchItem, tbColumnContent, parent, columnName, content, columnInfo, true);
+               SetupContentTextBlock(searchItem, tbColumnContent, parent, columnName, content, columnInfo, columnInfo != null);
             }
             else
             {
@@ -235,7 +235,7 @@ namespace LanraNex
                }
                else
                {
-                  SetupContentTextBlock(searchItem, tbColumnContent, parent, columnName, content, columnInfo, true);
+                  SetupContentTextBlock(searchItem, tbColumnContent, parent, columnName, content, columnInfo, columnInfo != null);
                }
             }
          }
@@ -417,8 +417,11 @@ namespace LanraNex
          foreach (GridViewRow gridRow in gridRows)
          {
             var searchItem = gridRow.DataContext as SearchResult;
+            var wpGridRow = gridRow.ChildrenOfType<WrapPanel>().Where((wp) => wp.Name == "esGridRow").DefaultIfEmpty(null).First();
+            if (searchItem == null || wpGridRow == null)
+               continue;
 
-            foreach (Border child in gridRow.ChildrenOfType<WrapPanel>().Where((wp) => wp.Name == "esGridRow").DefaultIfEmpty(null).First().Children)
+            foreach (Border child in wpGridRow.Children)
             {
                if (dicNumRows[searchItem.SearchCategory] == (int)child.Tag)
                {

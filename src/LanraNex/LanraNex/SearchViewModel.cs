@@ -303,35 +303,37 @@ namespace LanraNex
                 sBaseDir = sBaseDir.Substring(0, sBaseDir.LastIndexOf("\\"));
 
                 //look in the registry for the LocalMachine for Software\SYSPRO\e.net solutions
-                var regKeySyspro = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\SYSPRO\e.net solutions");
-                var saValues = regKeySyspro.GetValueNames();
-                var bFound = false;
-                foreach (var sValue in saValues)
+                using (var regKeySyspro = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\SYSPRO\e.net solutions"))
                 {
-                    //only check the BaseDir entries
-                    if (sValue.Length >= 7)
-                        if (sValue.Substring(0, 7).ToUpper() == "BASEDIR")
-                            //then check the data - if it matches the current directory then return the client based number
-                            if (regKeySyspro.GetValue(sValue).ToString().ToUpper() == sBaseDir.ToUpper())
-                            {
-                                bFound = true;
-                                if (sValue.Length == 7)
-                                    return "0";
-                                else
-                                    return sValue.Substring(7, 1);
-                            }
-                    bFound = false;
-                }
-                if (!bFound)
-                {
-                    if (Helper.IsRuntimeEnvironment)
-                        throw new InvalidProgramException("SYSPRO Search is unable to find a valid BaseDir entry in the registry.");
+                    var saValues = regKeySyspro?.GetValueNames() ?? new string[0];
+                    var bFound = false;
+                    foreach (var sValue in saValues)
+                    {
+                        //only check the BaseDir entries
+                        if (sValue.Length >= 7)
+                            if (sValue.Substring(0, 7).ToUpper() == "BASEDIR")
+                                //then check the data - if it matches the current directory then return the client based number
+                                if (regKeySyspro.GetValue(sValue).ToString().ToUpper() == sBaseDir.ToUpper())
+                                {
+                                    bFound = true;
+                                    if (sValue.Length == 7)
+                                        return "0";
+                                    else
+                                        return sValue.Substring(7, 1);
+                                }
+                        bFound = false;
+                    }
+                    if (!bFound)
+                    {
+                        if (Helper.IsRuntimeEnvironment)
+                            throw new InvalidProgramException("SYSPRO Search is unable to find a valid BaseDir entry in the registry.");
                     
-                    // If running outside the Syspro environment, just return 0
+                        // If running outside the Syspro environment, just return 0
+                        return "0";
+                    }
+                
                     return "0";
                 }
-                
-                return "0";
             }
             catch (Exception)
             {

@@ -64,7 +64,10 @@ namespace LanraNex
                     MyGetSetSYSPRO(ref sType, ref sResult);
                 }
             }
-            catch (Exception) { }
+            catch (Exception error)
+            {
+                MessageBox.Show(error.Message, "Show Smart Tag", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            }
         }
 
         private void RetrieveSYSPROInfo()
@@ -115,6 +118,7 @@ namespace LanraNex
         {
             if (disposing && components != null)
                 components.Dispose();
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             base.Dispose(disposing);
         }
 

@@ -26,6 +26,7 @@ namespace LanraNex.SearchSettings
         public SearchClass(AppStrings appstrings)
         {
             _appStrings = appstrings;
+            SetShowHideImage();
 
             DisplayColumns = new ObservableCollection<SearchDisplayColumns>();
             WhereExpressions = new ObservableCollection<Expression>();

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Versioning;
+using System.Security;
 using System.Text;
 using System.Windows.Documents;
 using System.Windows.Input;
@@ -296,6 +297,9 @@ namespace LanraNex
         {
             try
             {
+                // subscribe once again after an unload, and once only
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+                AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
                 LoadSecurityInfo();
 
                 if (AllowedToChangeSettings == true)
@@ -364,7 +368,7 @@ namespace LanraNex
                         {
                             case MessageBoxResult.Cancel: return;
                             case MessageBoxResult.No: SaveRequired = false; break;
-                            case MessageBoxResult.Yes: SaveSearch(); break;
+                            case MessageBoxResult.Yes: SaveSearch(); if (SaveRequired) return; break;
                             default: return;
                         }
                     }
@@ -387,6 +391,7 @@ namespace LanraNex
             }
             catch (Exception ex)
             {
+                _searchViewModel.SearchModel.SysproConnection.Close();
                 lblSearchResultsInfo.Content = ex.Message;
                 lblSearchResultsInfo.Visibility = Visibility.Visible;
             }
@@ -1001,6 +1006,7 @@ namespace LanraNex
         {
             try
             {
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
                 _searchViewModel?.SearchModel?.SysproConnection?.Close();
                 _searchViewModel?.SearchModel?.SysproConnection?.SysproInstance?.DisposeSYSPROInstance();
             }
@@ -1209,7 +1215,7 @@ namespace LanraNex
 
                 string strCategory = _searchViewModel.UserRestrictedSearchCategory == _searchViewModel.DefaultUserSearchCategory ?
                                         "" : string.Format("<Filter><Category FilterType=\"S\" FilterValue=\"{0}\"/></Filter>",
-                                        _searchViewModel.UserRestrictedSearchCategory);
+                                        SecurityElement.Escape(_searchViewModel.UserRestrictedSearchCategory));
                 XmlDocument XmlSearchResults = new XmlDocument();
                 string Xml = string.Format("<Query><NoXml>0</NoXml><Value><![CDATA[{0}]]></Value><UsePresentationLength>Y</UsePresentationLength>{1}</Query>", strFindValue, strCategory);
                 string results = _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFGB", Xml, _searchViewModel.SearchModel.SysproConnection.CompanyId);
@@ -1518,7 +1524,7 @@ namespace LanraNex
 
                     if (!string.IsNullOrEmpty(strSetupFileName))
                     {
-                        _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectDelete("COMSET", "", "<SetupComset><Parameters><FileType>GS</FileType><FileName>" + strSetupFileName + "</FileName></Parameters></SetupComset>", _searchViewModel.SearchModel.SysproConnection.CompanyId);
+                        _searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectDelete("COMSET", "", "<SetupComset><Parameters><FileType>GT</FileType><FileName>" + strSetupFileName + "</FileName></Parameters></SetupComset>", _searchViewModel.SearchModel.SysproConnection.CompanyId);
                     }
                 }
                 catch (Exception ex)
@@ -1595,7 +1601,7 @@ namespace LanraNex
                                 globalSearch.AppendLine($"<OpenBracket>{exp.OpenBracket}</OpenBracket>");
                                 globalSearch.AppendLine($"<Column>{exp.Column}</Column>");
                                 globalSearch.AppendLine($"<Condition>{exp.Condition}</Condition>");
-                                globalSearch.AppendLine("<Value>" + exp.ConditionValue + "</Value>");
+                                globalSearch.AppendLine("<Value><![CDATA[" + exp.ConditionValue + "]]></Value>");
                                 globalSearch.AppendLine($"<CloseBracket>{exp.CloseBracket}</CloseBracket>");
                                 globalSearch.AppendLine("</Expression>");
                             }
@@ -1654,10 +1660,10 @@ namespace LanraNex
 
                 globalSearch = new StringBuilder("<Query ");
                 {
-                    globalSearch.Append($"ChangedBy='{_searchViewModel.SearchModel.SysproConnection.NetworkUserName}' ");
+                    globalSearch.Append($"ChangedBy='{SecurityElement.Escape(_searchViewModel.SearchModel.SysproConnection.NetworkUserName)}' ");
                     globalSearch.Append($"LastChanged='{SearchLastChanged}' ");
-                    globalSearch.Append($"SaveValue='{SearchSaveValue}' ");
-                    globalSearch.Append($"Name='{SearchName}' ");
+                    globalSearch.Append($"SaveValue='{SecurityElement.Escape(SearchSaveValue)}' ");
+                    globalSearch.Append($"Name='{SecurityElement.Escape(SearchName)}' ");
                     globalSearch.Append(">");
                 }
 
@@ -1680,12 +1686,14 @@ namespace LanraNex
 
                 LoadSettingsInfo();
                 SaveRequired = false;
-
-                _searchViewModel.SearchModel.SysproConnection.Close();
             }
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                _searchViewModel.SearchModel.SysproConnection.Close();
             }
         }
 
@@ -1696,6 +1704,7 @@ namespace LanraNex
                 _searchViewModel.SearchModel.SysproConnection.Open();
                 XmlDocument xmlInfo = new XmlDocument();
 
+                cboOperator.Items.Clear();
                 xmlInfo.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmOperator</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Operator</Column><Column>Name</Column></Columns></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 foreach (XmlNode node in xmlInfo.SelectNodes("//AdmOperator/Row"))
                 {
@@ -1711,6 +1720,7 @@ namespace LanraNex
                 xmlRoleInfo.LoadXml(_searchViewModel.SearchModel.SysproConnection.SysproInstance.CallBusinessObjectQuery("COMFND", "<Query><TableName>AdmRole</TableName><ReturnRows>99999</ReturnRows><Columns><Column>Role</Column><Column>Description</Column></Columns></Query>", _searchViewModel.SearchModel.SysproConnection.CompanyId));
                 XmlNodeList nodeRoleList = xmlRoleInfo.SelectNodes("//AdmRole/Row");
                 RoleListIds = new List<string>();
+                cboRole.Items.Clear();
 
                 foreach (XmlNode node in nodeRoleList)
                 {
