@@ -417,7 +417,7 @@ namespace LanraNex
          foreach (GridViewRow gridRow in gridRows)
          {
             var searchItem = gridRow.DataContext as SearchResult;
-            var wpGridRow = gridRow.ChildrenOfType<WrapPanel>().Where((wp) => wp.Name == "esGridRow").DefaultIfEmpty(null).First();
+            var wpGridRow = gridRow.ChildrenOfType<WrapPanel>().FirstOrDefault((wp) => wp.Name == "esGridRow");
             if (searchItem == null || wpGridRow == null)
                continue;
 
