@@ -24,7 +24,7 @@ namespace LanraNex.Tests
         [Fact]
         public void EveryStyleThatTheRendererLooksUpFromTheRowsContainerIsInSearchResources()
         {
-            var keys = StyleKeys("src/BELMEVEL-InstanceLib-master__5_/BELMEVEL-InstanceLib-master/LanraNex/Search.xaml", "/*/*[local-name()='UserControl.Resources']");
+            var keys = StyleKeys("src/Search.xaml", "/*/*[local-name()='UserControl.Resources']");
 
             Assert.Empty(new[]
             {
