@@ -24,7 +24,7 @@ namespace LanraNex
         {
             dynamic app = this;
 
-            app.sApplicationTitle = "Belmevel Enterprise Search";
+            app.sApplicationTitle = "SYSPRO Enterprise Search";
             app.sAllSearchCategories = "All";
             app.sOverflowButton = "More";
             app.sBusyIndicator = "Searching...";
@@ -126,7 +126,7 @@ namespace LanraNex
         }
 
         /// <summary>
-        /// Requests all bindings to re-read AppStrings properties. Use this if any <typeparam name="BELMEVELInstanceLibrary.BELMEVELInstance">BELMEVELInstance</typeparam> has changed
+        /// Requests all bindings to re-read AppStrings properties. Use this if any <see cref="SYSPROInstanceLibrary.SYSPROInstance"/> has changed
         /// </summary>
         public void BroadcastChange()
         {
@@ -136,12 +136,12 @@ namespace LanraNex
         /// <summary>
         /// Translates all bindable (public writable strings and string properties) to Locale language.
         /// </summary>
-        /// <param name="belmevelInstance">The <typeparam name="BELMEVELInstanceLibrary.BELMEVELInstance">BELMEVELInstance</typeparam> that determines the target language to translate strings to.</param>
-        public void TranslateAllStrings(SYSPROInstanceLibrary.SYSPROInstance belmevelInstance)
+        /// <param name="sysproInstance">The <see cref="SYSPROInstanceLibrary.SYSPROInstance"/> that determines the target language to translate strings to.</param>
+        public void TranslateAllStrings(SYSPROInstanceLibrary.SYSPROInstance sysproInstance)
         {
             try
             {
-                if (belmevelInstance == null)
+                if (sysproInstance == null)
                 {
                     return;
                 }
@@ -150,7 +150,7 @@ namespace LanraNex
                 var fields = typeof(AppStrings).GetFields().Where(field => field.IsPublic && field.FieldType.Name.ToLower() == "string");
                 foreach (var stringField in fields)
                 {
-                    var translation = TranslateString(stringField, belmevelInstance);
+                    var translation = TranslateString(stringField, sysproInstance);
                     if (translation.Item1 != translation.Item2)
                     {
                         stringField.SetValue(this, translation.Item2);
@@ -162,7 +162,7 @@ namespace LanraNex
                 var properties = typeof(AppStrings).GetProperties().Where(property => property.CanRead && property.CanWrite && property.PropertyType.Name.ToLower() == "string");
                 foreach (var stringProperty in properties)
                 {
-                    var translation = TranslateString(stringProperty, belmevelInstance);
+                    var translation = TranslateString(stringProperty, sysproInstance);
                     if (translation.Item1 != translation.Item2)
                     {
                         stringProperty.SetValue(this, translation.Item2);
@@ -176,7 +176,7 @@ namespace LanraNex
                     var value = _dictionary[name] as string;
                     if (value != null)
                     {
-                        var translation = TranslateString(value, belmevelInstance);
+                        var translation = TranslateString(value, sysproInstance);
                         if (translation.Item1 != translation.Item2)
                         {
                             _dictionary[name] = translation.Item2;
@@ -209,28 +209,28 @@ namespace LanraNex
             return _dictionary.Remove(binder.Name);
         }
 
-        private Tuple<string, string> TranslateString(string value, SYSPROInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(string value, SYSPROInstance sysproInstance)
         {
             var source = value;
-            var result = belmevelInstance.Translate(source ?? String.Empty, false);
+            var result = sysproInstance.Translate(source ?? String.Empty, false);
 
             return new Tuple<string, string>(source, result);
         }
 
-        private Tuple<string, string> TranslateString(FieldInfo stringField, SYSPROInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(FieldInfo stringField, SYSPROInstance sysproInstance)
         {
             var attribute = Attribute.GetCustomAttribute(stringField, typeof(TranslationStripAmpersandAttribute)) as TranslationStripAmpersandAttribute;
             var source = stringField.GetValue(this) as string;
-            var result = belmevelInstance.Translate(source ?? String.Empty, attribute == null ? false : attribute.StripAmpersand);
+            var result = sysproInstance.Translate(source ?? String.Empty, attribute == null ? false : attribute.StripAmpersand);
 
         	return new Tuple<string, string>(source, result);
         }
 
-        private Tuple<string, string> TranslateString(PropertyInfo stringProperty, SYSPROInstance belmevelInstance)
+        private Tuple<string, string> TranslateString(PropertyInfo stringProperty, SYSPROInstance sysproInstance)
 		{
             var attribute = Attribute.GetCustomAttribute(stringProperty, typeof(TranslationStripAmpersandAttribute)) as TranslationStripAmpersandAttribute;
             var source = stringProperty.GetValue(this) as string;
-			var result = belmevelInstance.Translate(source ?? String.Empty, attribute == null ? false : attribute.StripAmpersand);
+			var result = sysproInstance.Translate(source ?? String.Empty, attribute == null ? false : attribute.StripAmpersand);
 
 			return new Tuple<string, string>(source, result);
 		}

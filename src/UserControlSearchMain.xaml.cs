@@ -74,8 +74,8 @@ namespace LanraNex
         string SearchLastChanged = string.Empty;
         string SearchChangedBy = string.Empty;
 
-        string BelmevelBaseDirectory = @"C:\RND700\BASE\";
-        string BelmevelBaseControlsDirectory = @"C:\RND700\BASE\Controls\";
+        string SysproBaseDirectory = @"C:\RND700\BASE\";
+        string SysproBaseControlsDirectory = @"C:\RND700\BASE\Controls\";
 
         #endregion Properties
 
@@ -86,10 +86,10 @@ namespace LanraNex
             _searchViewModel = new SearchViewModel();
             _searchViewModel.PropertyChanged += _searchViewModel_PropertyChanged;
 
-            BelmevelBaseDirectory = Assembly.GetExecutingAssembly().Location;
-            BelmevelBaseDirectory = BelmevelBaseDirectory.Substring(0, BelmevelBaseDirectory.LastIndexOf(@"\"));
-            BelmevelBaseDirectory = Directory.GetParent(BelmevelBaseDirectory) + @"\";
-            BelmevelBaseControlsDirectory = BelmevelBaseDirectory + @"Controls\";
+            SysproBaseDirectory = Assembly.GetExecutingAssembly().Location;
+            SysproBaseDirectory = SysproBaseDirectory.Substring(0, SysproBaseDirectory.LastIndexOf(@"\"));
+            SysproBaseDirectory = Directory.GetParent(SysproBaseDirectory) + @"\";
+            SysproBaseControlsDirectory = SysproBaseDirectory + @"Controls\";
 
             StyleManager.ApplicationTheme = new Windows8Theme();
             InitializeComponent();
@@ -133,7 +133,7 @@ namespace LanraNex
         {
             try
             {
-                if (!string.IsNullOrEmpty(BelmevelBaseDirectory))
+                if (!string.IsNullOrEmpty(SysproBaseDirectory))
                 {
                     string strTemp = args.Name;
                     if (args.Name.Contains(","))
@@ -143,9 +143,9 @@ namespace LanraNex
 
                     string assemblypath = string.Empty;
                     if (strTemp.Contains("Telerik"))
-                        assemblypath = BelmevelBaseControlsDirectory + strTemp + ".dll";
+                        assemblypath = SysproBaseControlsDirectory + strTemp + ".dll";
                     else
-                        assemblypath = BelmevelBaseDirectory + strTemp + ".dll";
+                        assemblypath = SysproBaseDirectory + strTemp + ".dll";
 
                     if (File.Exists(assemblypath))
                     {
@@ -1163,7 +1163,7 @@ namespace LanraNex
         /// <summary>
         /// Collects the table names of the search result categories
         /// </summary>
-        /// <param name="XmlSearchResults">BELMEVEL Find Xml results</param>
+        /// <param name="XmlSearchResults">SYSPRO Find Xml results</param>
         private void TranslateSearchCategoriesAndColumnNames(XmlDocument XmlSearchResults)
         {
             try
@@ -1184,7 +1184,7 @@ namespace LanraNex
             }
         }
 
-        public void ShowBELMEVELPopup(string TextToPopup)
+        public void ShowSysproPopup(string TextToPopup)
         {
             try
             {
@@ -1197,7 +1197,7 @@ namespace LanraNex
 
         #endregion Helper Methods
 
-        #region BELMEVEL calls
+        #region SYSPRO calls
 
         private bool PerformSearch(string SearchText)
         {
@@ -1765,7 +1765,7 @@ namespace LanraNex
                 throw ex;
             }
         }
-        #endregion BELMEVEL calls
+        #endregion SYSPRO calls
 
         private void AddToSearchClassDictionary(SearchClass theClass)
         {
@@ -2069,8 +2069,8 @@ namespace LanraNex
 
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            string strAfterBELMEVELSmartTag = SearchResultRenderer.GetSysproSmartTagFromHyperlink(e.OriginalSource as Hyperlink);
-            ShowBELMEVELPopup(strAfterBELMEVELSmartTag);
+            string strAfterSysproSmartTag = SearchResultRenderer.GetSysproSmartTagFromHyperlink(e.OriginalSource as Hyperlink);
+            ShowSysproPopup(strAfterSysproSmartTag);
         }
 
         private void SetSettingsGridNewRowText()
