@@ -371,9 +371,8 @@ namespace LanraNex
                      child.Tag = gridCount;
 
                      var wp = child.Child as WrapPanel;
-                     var columsOfToolType = wp.Children;
 
-                     foreach (FrameworkElement column in columsOfToolType)
+                     foreach (FrameworkElement column in wp.Children)
                      {
                         var tag = column?.Tag as ControlTag;
 
@@ -430,9 +429,8 @@ namespace LanraNex
                child.Tag = null;
 
                var wp = child.Child as WrapPanel;
-               var columsOfToolType = wp.Children;
 
-               foreach (FrameworkElement column in columsOfToolType)
+               foreach (FrameworkElement column in wp.Children)
                {
                   var textBlock = column as TextBlock;
                   var tag = column.Tag as ControlTag;

@@ -23,7 +23,7 @@ namespace LanraNex
             _searchModel = new SearchModel();
 
             AppStrings = new AppStrings();
-            ((dynamic)AppStrings).TranslateAllStrings(_searchModel.SysproConnection.SysproInstance);
+            AppStrings.TranslateAllStrings(_searchModel.SysproConnection.SysproInstance);
             DdsTablesColumnsCache.UpdateTables(_searchModel.SysproConnection);
 
             UserRestrictionSearchCategories = new System.Collections.ObjectModel.ObservableCollection<string>();
@@ -47,8 +47,8 @@ namespace LanraNex
         }
         public int LastSearchResultCount { get; private set; }
 
-        public string DefaultUserSearchCategory { get { return ((dynamic)AppStrings).sAllSearchCategories; } }
-        public string DefaultMoreText { get { return ((dynamic)AppStrings).sOverflowButton; } }
+        public string DefaultUserSearchCategory { get { return AppStrings.sAllSearchCategories; } }
+        public string DefaultMoreText { get { return AppStrings.sOverflowButton; } }
 
         public string UserRestrictedSearchCategory
         {

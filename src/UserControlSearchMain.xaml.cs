@@ -1401,7 +1401,7 @@ namespace LanraNex
                 GridViewSettings.IsSynchronizedWithCurrentItem = false;
                 if (SearchCollection.Count > 0)
                 {
-                    GridViewSettings.CurrentItem = ((ObservableCollection<SearchClass>)GridViewSettings.ItemsSource).First();
+                    GridViewSettings.CurrentItem = SearchCollection.First();
                 }
 
                 //update the uers search categories in the view model
